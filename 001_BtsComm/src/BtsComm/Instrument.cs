@@ -1,0 +1,284 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace BtsComm
+{
+    /// <summary>
+    /// 测色仪器
+    /// </summary>
+    public class Instrument : IDisposable
+    {
+        /// <summary>
+        /// Null means no native object is held. Every public call checks IsOpen before this pointer
+        /// reaches native code.
+        /// </summary>
+        unsafe BTS.Spectrophotometer* spectrophotometer_;
+
+        /// <summary>
+        /// 波长的最小值
+        /// </summary>
+        public static int WaveLengthMin = 360;
+
+        /// <summary>
+        /// 波长的最大值
+        /// </summary>
+        public static int WaveLengthMax = 780;
+
+        /// <summary>
+        /// 波长的步长
+        /// </summary>
+        public static int WaveLengthInterval = 10;
+
+        /// <summary>
+        /// 光谱数据的个数
+        /// </summary>
+        /// <remarks>(780 - 360)/ 10 + 1 = 43</remarks>
+        public static int SpectralDataCount = (WaveLengthMax - WaveLengthMin) / WaveLengthInterval + 1;
+
+        /// <summary>
+        /// 构造
+        /// </summary>
+        public unsafe Instrument()
+        {
+            // With a null pointer, IsOpen reads false and every operation returns DeviceNotOpen.
+            this.spectrophotometer_ = null;
+        }
+
+        /// <summary>
+        /// 析构
+        /// </summary>
+        private void OnFinalize()
+        {
+            // Acts only while the device is open, so a repeated call does nothing.
+            if (IsOpen)
+            {
+                Close();
+            }
+        }
+
+        /// <summary>
+        /// 关闭测色仪器
+        /// </summary>
+        public unsafe void Close()
+        {
+            if (IsOpen)
+            {
+                // The device is closed before the native object is disposed and its memory
+                // released. Reversing the order would close through a released object.
+                Module1.Close(spectrophotometer_);
+                BTS.Spectrophotometer* tmpPtr;
+                if ((tmpPtr = spectrophotometer_) != default(BTS.Spectrophotometer*))
+                {
+                    Module1.Dispose(tmpPtr);
+                    Module1.delete((void*)tmpPtr, 4u);
+                }
+
+                // Cleared so that IsOpen reads false afterwards and a second Close does nothing.
+                spectrophotometer_ = null;
+            }
+
+            // Keeps this instance reachable until the native calls above finish, so a finalizer
+            // cannot run in the middle of them.
+            GC.KeepAlive(this);
+        }
+
+        /// <summary>
+        /// 是否打开了测色仪器
+        /// </summary>
+        public unsafe bool IsOpen
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                bool result;
+                BTS.Spectrophotometer* pBts = spectrophotometer_;
+                // A null pointer short-circuits, so Module1.IsOpen is never called with null.
+                if (pBts != default(BTS.Spectrophotometer*) && Module1.IsOpen(pBts))
+                {
+                    result = true;
+                }
+                else
+                {
+                    result = false;
+                }
+
+                GC.KeepAlive(this);
+                return (result);
+            }
+        }
+
+        public unsafe ErrorCode CalibrateWhite()
+        {
+            if (IsOpen == (false))
+            {
+                return (ErrorCode.DeviceNotOpen);
+            }
+
+            // true selects the white calibration; CalibrateBlack passes false. The native result
+            // is cast straight to ErrorCode, so a code with no member comes through as a bare
+            // number.
+            ErrorCode result = (ErrorCode)Module1.calibrate(spectrophotometer_, true);
+            GC.KeepAlive(this);
+            return (result);
+        }
+
+        public unsafe ErrorCode CalibrateBlack()
+        {
+            if (IsOpen == (false))
+            {
+                return (ErrorCode.DeviceNotOpen);
+            }
+
+            ErrorCode result = (ErrorCode)Module1.calibrate(spectrophotometer_, false);
+            GC.KeepAlive(this);
+            return (result);
+        }
+
+
+        public unsafe ErrorCode DeleteStandard(uint standardId)
+        {
+            if (IsOpen == (false))
+            {
+                return (ErrorCode.DeviceNotOpen);
+            }
+
+            ErrorCode result = (ErrorCode)Module1.deleteStandard(spectrophotometer_, standardId);
+            GC.KeepAlive(this);
+            return (result);
+        }
+
+
+        public unsafe ErrorCode DeleteStandardByIndex(uint standardIndex)
+        {
+            if (IsOpen == (false))
+            {
+                return (ErrorCode.DeviceNotOpen);
+            }
+
+            ErrorCode result = (ErrorCode)Module1.deleteStandardByIndex(spectrophotometer_, standardIndex);
+            GC.KeepAlive(this);
+            return (result);
+        }
+
+        public unsafe ErrorCode DeleteAllRecords()
+        {
+            if (IsOpen == (false))
+            {
+                return (ErrorCode.DeviceNotOpen);
+            }
+
+            // This is the same native call as DeleteStandard, with uint.MaxValue as the id.
+            // DeleteStandard(uint.MaxValue) therefore does exactly this.
+            ErrorCode result = (ErrorCode)Module1.deleteStandard(spectrophotometer_, uint.MaxValue);
+            GC.KeepAlive(this);
+            return (result);
+        }
+
+        public unsafe ErrorCode DeleteAllSamples()
+        {
+            if (IsOpen == (false))
+            {
+                return (ErrorCode.DeviceNotOpen);
+            }
+
+            // This matches DeleteSample(uint.MaxValue, uint.MaxValue).
+            ErrorCode result = (ErrorCode)Module1.deleteSample(spectrophotometer_, uint.MaxValue,
+                uint.MaxValue);
+            GC.KeepAlive(this);
+            return (result);
+        }
+
+
+        public unsafe ErrorCode DeleteSample(uint standardId, uint sampleIndex)
+        {
+            if (IsOpen == (false))
+            {
+                return (ErrorCode.DeviceNotOpen);
+            }
+
+            ErrorCode result = (ErrorCode)Module1.deleteSample(spectrophotometer_, standardId, sampleIndex);
+            GC.KeepAlive(this);
+            return (result);
+        }
+
+        public unsafe ErrorCode SetMeasurementParameter(MeasurementParameter param, object value)
+        {
+            byte tmp;
+            // value must unbox to the type its case casts to, and bool for TransmissionFlag.
+            // Another boxed type throws InvalidCastException, and null throws
+            // NullReferenceException. These checks run before the IsOpen test, so bad arguments
+            // throw even when the device is closed.
+            switch (param)
+            {
+                case MeasurementParameter.TransmissionFlag:
+                    tmp = ((bool)value ? (byte) 1 : (byte) 0);
+                    break;
+                case MeasurementParameter.ScMode:
+                    // The byte cast is unchecked, so an undefined value such as (ScMode)300
+                    // arrives as 44.
+                    tmp = (byte) ((ScMode) value);
+                    break;
+                case MeasurementParameter.LensSwitchMode:
+                    tmp = (byte) ((LensSwitchMode) value);
+                    break;
+                case MeasurementParameter.LensPosition:
+                    tmp = (byte) ((LensPos) value);
+                    break;
+                case MeasurementParameter.MeasurementAperture:
+                    tmp = (byte) ((Aperture) value);
+                    break;
+                case MeasurementParameter.UvMode:
+                    tmp = (byte) ((UvMode) value);
+                    break;
+                case MeasurementParameter.StandardIlluminant:
+                    tmp = (byte) ((StandardIlluminant) value);
+                    break;
+                case MeasurementParameter.StandardObserver:
+                    tmp = (byte) ((StandardObserver) value);
+                    break;
+                case MeasurementParameter.ColorSpace:
+                    tmp = (byte) ((ColorSpace) value);
+                    break;
+                case MeasurementParameter.ColorDiffFormula:
+                    tmp = (byte) ((ColorDiffFormula) value);
+                    break;
+                case MeasurementParameter.ColorIndex:
+                    tmp = (byte) ((ColorIndex) value);
+                    break;
+                default:
+                    throw new ArgumentOutOfRangeException("param");
+            }
+
+            if (IsOpen == (false))
+            {
+                return (ErrorCode.DeviceNotOpen);
+            }
+
+            // param is passed by number, which relies on both MeasurementParameter enums having
+            // the same member order.
+            ErrorCode result = (ErrorCode)Module1.setMeasurementParameter(spectrophotometer_,
+                (BTS.MeasurementParameter)param, tmp);
+            GC.KeepAlive(this);
+            return (result);
+        }
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            // Only an explicit Dispose closes here. The disposing == false path touches nothing.
+            if (disposing)
+            {
+                if (IsOpen == (true))
+                {
+                    Close();
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            // The device is already closed, so the finalizer has nothing left to do.
+            GC.SuppressFinalize(this);
+        }
+    }
+}

@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace bradelio.Utils;
+
+public class HttpUtil
+{
+	public class PostResult
+	{
+		public bool Ok;
+		public string Body;
+		public int StatusCode;
+	}
+
+	private static readonly HttpClient client;
+
+	public static async Task<PostResult> PostAsyncJson(string url, string json, Dictionary<string, string> header = null)
+	{
+		try
+		{
+			HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, url);
+			if (header != null)
+			{
+				foreach (KeyValuePair<string, string> item in header)
+				{
+					httpRequestMessage.Headers.TryAddWithoutValidation(item.Key, item.Value);
+				}
+			}
+			HttpRequestMessage httpRequestMessage2 = httpRequestMessage;
+			httpRequestMessage2.Content = new StringContent(json, Encoding.UTF8, "application/json");
+			HttpRequestMessage request = httpRequestMessage2;
+			using HttpResponseMessage response = await client.SendAsync(request);
+			string text = await response.Content.ReadAsStringAsync();
+			// On a non-success status the reply text is dropped, and Body carries only "HTTP
+			// <code> <reason>", e.g. "HTTP 404 Not Found".
+			if (!response.IsSuccessStatusCode)
+			{
+				PostResult postResult = new PostResult();
+				postResult.StatusCode = (int)response.StatusCode;
+				postResult.Body = "HTTP " + (int)response.StatusCode + " " + response.ReasonPhrase;
+				return postResult;
+			}
+			PostResult postResult2 = new PostResult();
+			postResult2.Ok = true;
+			postResult2.StatusCode = (int)response.StatusCode;
+			postResult2.Body = text;
+			return postResult2;
+		}
+		catch (Exception ex)
+		{
+			// Any exception, including a timeout after five seconds, ends here: Ok stays false,
+			// StatusCode stays 0 and Body holds the exception text.
+			return new PostResult
+			{
+				Body = ex.ToString()
+			};
+		}
+	}
+
+	public static async Task<string> GetAsync(string url, Dictionary<string, string> header = null)
+	{
+		HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, url);
+		if (header != null)
+		{
+			foreach (KeyValuePair<string, string> item in header)
+			{
+				httpRequestMessage.Headers.TryAddWithoutValidation(item.Key, item.Value);
+			}
+		}
+		using HttpResponseMessage response = await client.SendAsync(httpRequestMessage);
+		// Unlike PostAsyncJson, a non-success status or a timeout throws to the caller.
+		response.EnsureSuccessStatusCode();
+		string result = await response.Content.ReadAsStringAsync();
+		return result;
+	}
+
+	/// <summary>
+	/// One client serves every call, and with cookies off no cookie is kept between requests.
+	/// </summary>
+	static HttpUtil()
+	{
+		HttpClient httpClient = new HttpClient(new HttpClientHandler
+		{
+			UseCookies = false
+		});
+		httpClient.Timeout = TimeSpan.FromSeconds(5.0);
+		client = httpClient;
+	}
+}
