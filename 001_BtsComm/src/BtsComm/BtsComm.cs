@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.CompilerServices;
 namespace BtsComm
 {
@@ -194,6 +195,14 @@ namespace BtsComm
     {
         SpectalData,
         CieXyz,
+    }
+
+    /// <summary>
+    /// 记录标识
+    /// </summary>
+    [Flags]
+    public enum RecordFlags
+    {
     }
 
     public enum MeasurementParameter

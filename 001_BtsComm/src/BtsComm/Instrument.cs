@@ -44,6 +44,11 @@ namespace BtsComm
             this.spectrophotometer_ = null;
         }
 
+        ~Instrument()
+        {
+            OnFinalize();
+        }
+
         /// <summary>
         /// 析构
         /// </summary>
@@ -105,6 +110,105 @@ namespace BtsComm
                 GC.KeepAlive(this);
                 return (result);
             }
+        }
+
+        /// <summary>
+        /// 打开测色仪器
+        /// </summary>
+        public unsafe ErrorCode Open()
+        {
+            Close();
+            BTS.Spectrophotometer* pBts = (BTS.Spectrophotometer*)Module1.@new(4u);
+            Module1.Construct(pBts);
+            ErrorCode result = (ErrorCode)Module1.open(pBts);
+            if (result == ErrorCode.NoError)
+            {
+                spectrophotometer_ = pBts;
+            }
+            else
+            {
+                // A failed open leaves no native object behind.
+                Module1.Dispose(pBts);
+                Module1.delete((void*)pBts, 4u);
+            }
+
+            GC.KeepAlive(this);
+            return (result);
+        }
+
+        /// <summary>
+        /// 获取设备详细信息
+        /// </summary>
+        public unsafe ErrorCode GetDeviceInfo(out DeviceInfo deviceInfo)
+        {
+            deviceInfo = null;
+            if (IsOpen == (false))
+            {
+                return (ErrorCode.DeviceNotOpen);
+            }
+
+            string model, optical, sn, softwareVersion, hardwareVersion, whiteBoardNumber, blackBucketNumber;
+            ErrorCode result = (ErrorCode)Module1.getDeviceInfo(spectrophotometer_, out model, out optical, out sn,
+                out softwareVersion, out hardwareVersion, out whiteBoardNumber, out blackBucketNumber);
+            if (result == ErrorCode.NoError)
+            {
+                deviceInfo = new DeviceInfo
+                {
+                    Model = model,
+                    Optical = optical,
+                    Sn = sn,
+                    SoftwareVersion = softwareVersion,
+                    HardwareVersion = hardwareVersion,
+                    WhiteBoardNumber = whiteBoardNumber,
+                    BlackBucketNumber = blackBucketNumber
+                };
+            }
+
+            GC.KeepAlive(this);
+            return (result);
+        }
+
+        /// <summary>
+        /// 测量标样
+        /// </summary>
+        public unsafe ErrorCode MeasureStandard(out StandardRecord record)
+        {
+            record = null;
+            if (IsOpen == (false))
+            {
+                return (ErrorCode.DeviceNotOpen);
+            }
+
+            // Each buffer takes the spectral data followed by X, Y, Z, L, a, b.
+            uint id;
+            double* sci = stackalloc double[SpectralDataCount + 6];
+            double* sce = stackalloc double[SpectralDataCount + 6];
+            ErrorCode result = (ErrorCode)Module1.measureStandard(spectrophotometer_, &id, sci, sce);
+            if (result == ErrorCode.NoError)
+            {
+                record = new StandardRecord
+                {
+                    Id = id,
+                    DateTime = DateTime.Now,
+                    Sci = ToColorData(sci),
+                    Sce = ToColorData(sce)
+                };
+            }
+
+            GC.KeepAlive(this);
+            return (result);
+        }
+
+        private static unsafe ColorData ToColorData(double* values)
+        {
+            double[] spectralData = new double[SpectralDataCount];
+            for (int i = 0; i < SpectralDataCount; i++)
+            {
+                spectralData[i] = values[i];
+            }
+
+            double* c = values + SpectralDataCount;
+            return new ColorData { SpectralData = spectralData, X = c[0], Y = c[1], Z = c[2], L = c[3], a = c[4], b = c[5] };
         }
 
         public unsafe ErrorCode CalibrateWhite()
