@@ -1,9 +1,8 @@
 using System.Collections.Generic;
-using Prism.Common;
 using ThreeNH;
 
 using bradelio.Models;
-using bradelio.Uitls;
+using bradelio.Utils;
 
 namespace bradelio.Models
 {

@@ -1228,8 +1228,8 @@ namespace bradelio.ViewModels
                     }
                     // Lab is computed locally for D65 and the 2° observer; the raw reflectances
                     // are sent alongside it.
-                    var sci = Spectrophotometer.CalculateCIELab(result.sci, StandardIlluminant.D65, StandardObserver.Degree2);
-                    var sce = Spectrophotometer.CalculateCIELab(result.sce, StandardIlluminant.D65, StandardObserver.Degree2);
+                    var sci = Spectrophotometer.CalculateCIELab(result.sci, ThreeNH.StandardIlluminant.D65, ThreeNH.StandardObserver.Degree2);
+                    var sce = Spectrophotometer.CalculateCIELab(result.sce, ThreeNH.StandardIlluminant.D65, ThreeNH.StandardObserver.Degree2);
                     List<double> sciRef = new List<double>();
                     List<double> sceRef = new List<double>();
                     ImTools.ArrayTools.ForEach(result.sci.reflectances, (lab) =>
@@ -1283,7 +1283,7 @@ namespace bradelio.ViewModels
             if (!ys60Instrument.IsOpen)
             {
                 BtsComm.ErrorCode ec = ys60Instrument.Open();
-                if (ec == BtsComm.ErrorCode.Success)
+                if (ec == BtsComm.ErrorCode.NoError)
                 {
                     addLog("连接设备成功", "Green");
                 }
@@ -1297,7 +1297,7 @@ namespace bradelio.ViewModels
             BtsComm.DeviceInfo deviceInfo;
             // Device info is read on every job, even when the instrument was already open.
             BtsComm.ErrorCode e =  ys60Instrument.GetDeviceInfo(out deviceInfo);
-            if(e != BtsComm.ErrorCode.Success)
+            if(e != BtsComm.ErrorCode.NoError)
             {
                 addLog("获取设备信息错误" + e, "#F00");
                 UploadErrorInfo(token, "获取设备信息错误");
@@ -1307,8 +1307,7 @@ namespace bradelio.ViewModels
                 new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() });
             string jobId = GetJobId();
             MeasureErrorCount = 0;
-            MeasureSnhYS60(token, jobId);
-            return true;
+            return MeasureSnhYS60(token, jobId);
         }
 
         private bool MeasureSnhYS60(string token, string jobId)
@@ -1321,7 +1320,7 @@ namespace bradelio.ViewModels
                 {
                     ys60Instrument.Close();
                     BtsComm.ErrorCode ec = ys60Instrument.Open();
-                    if (ec != BtsComm.ErrorCode.Success)
+                    if (ec != BtsComm.ErrorCode.NoError)
                     {
                         addLog("设备未连接" + ec, "#F00");
                         UploadErrorInfo(token, "设备未连接");
@@ -1337,7 +1336,7 @@ namespace bradelio.ViewModels
                 return false;
             }
             StandardRecord record;
-            if (ys60Instrument.MeasureStandard(out record) != BtsComm.ErrorCode.Success)
+            if (ys60Instrument.MeasureStandard(out record) != BtsComm.ErrorCode.NoError)
             {
                 MeasureErrorCount++;
                 return MeasureSnhYS60(token, jobId);
@@ -1604,7 +1603,7 @@ namespace bradelio.ViewModels
             // values. A failure in either read disconnects the port.
             MeasDataColor data = new MeasDataColor
             {
-                color = ColorSpace.L_a_b
+                color = Konicaminolta.ColorSpace.L_a_b
             };
             ret = this.sdk.ReadAllLatestData(data, in_com);
             (double, double, double) scereg = (0, 0, 0);

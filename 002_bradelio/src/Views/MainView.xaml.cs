@@ -34,6 +34,8 @@ public partial class MainView : Window
     private System.Windows.Threading.DispatcherTimer deviceChangeTimer;
     // --- 本地桥接 ---
     private const string BindPrefix = "calltuboc://bind/";
+    // 窗口标题：后启动的实例按它找到本窗口，把链接交过来
+    public const string WindowTitle = "TeltaTia";
     public MainView(string[] args)
     {
         this.args = args;
