@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+using bradelio.Utils;
+using Xunit;
+
+namespace Tests.Client
+{
+    public class DriverInstallerTests
+    {
+        private readonly List<string> log = new List<string>();
+
+        public DriverInstallerTests()
+        {
+            // The cache lies under the user's local data folder; point it at a new folder.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME",
+                Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "driver-cache-" + Guid.NewGuid())).FullName);
+        }
+
+        private static TestServer Serve(string path, byte[] content)
+        {
+            return new TestServer(ctx =>
+            {
+                if (ctx.Request.Url.AbsolutePath != path) { ctx.Response.StatusCode = 404; return; }
+                ctx.Response.OutputStream.Write(content, 0, content.Length);
+            });
+        }
+
+        [Fact]
+        public void EnsurePackageAsync_DownloadsAndExtractsOnceThenUsesTheCache()
+        {
+            var zip = new MemoryStream();
+            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            using (var writer = new StreamWriter(archive.CreateEntry("YS30-Driver/DPInst.exe").Open()))
+                writer.Write("installer");
+            using var server = Serve("/drivers/snh.zip", zip.ToArray());
+
+            string dir = DriverInstaller.EnsurePackageAsync(server.Url + "drivers/", "snh", (t, c) => log.Add(t)).Result;
+
+            Assert.Equal("installer", File.ReadAllText(Path.Combine(dir, "YS30-Driver", "DPInst.exe")));
+            Assert.StartsWith(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), dir);
+            Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(dir), "snh.zip")));
+            Assert.Equal(dir, DriverInstaller.EnsurePackageAsync(server.Url + "drivers", "snh", null).Result);
+            Assert.Equal(1, server.Requests);
+        }
+
+        [Fact]
+        public void EnsureFileAsync_DownloadsOnceThenUsesTheCache()
+        {
+            using var server = Serve("/drivers/CH341SER.EXE", Encoding.UTF8.GetBytes("setup"));
+
+            string file = DriverInstaller.EnsureFileAsync(server.Url + "drivers", "CH341SER.EXE", null).Result;
+
+            Assert.Equal("setup", File.ReadAllText(file));
+            Assert.Equal(file, DriverInstaller.EnsureFileAsync(server.Url + "drivers", "CH341SER.EXE", null).Result);
+            Assert.Equal(1, server.Requests);
+        }
+
+        [Fact]
+        public void A404_GivesNullAndIsLogged()
+        {
+            using var server = Serve("/elsewhere", new byte[0]);
+
+            Assert.Null(DriverInstaller.EnsurePackageAsync(server.Url, "xrite", (t, c) => log.Add(t)).Result);
+            Assert.Null(DriverInstaller.EnsureFileAsync(server.Url, "vc_redist.x86.exe", (t, c) => log.Add(t)).Result);
+
+            Assert.Contains(log, l => l.StartsWith("下载失败 HTTP 404") && l.EndsWith("/xrite.zip"));
+            Assert.Contains(log, l => l.StartsWith("下载失败 HTTP 404") && l.EndsWith("/vc_redist.x86.exe"));
+        }
+    }
+}
