@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Text;
 using bradelio.Utils;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests.Client
@@ -29,7 +30,7 @@ namespace Tests.Client
         }
 
         [Fact]
-        public void EnsurePackageAsync_DownloadsAndExtractsOnceThenUsesTheCache()
+        public async Task EnsurePackageAsync_DownloadsAndExtractsOnceThenUsesTheCache()
         {
             var zip = new MemoryStream();
             using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
@@ -37,34 +38,34 @@ namespace Tests.Client
                 writer.Write("installer");
             using var server = Serve("/drivers/snh.zip", zip.ToArray());
 
-            string dir = DriverInstaller.EnsurePackageAsync(server.Url + "drivers/", "snh", (t, c) => log.Add(t)).Result;
+            string dir = await DriverInstaller.EnsurePackageAsync(server.Url + "drivers/", "snh", (t, c) => log.Add(t));
 
             Assert.Equal("installer", File.ReadAllText(Path.Combine(dir, "YS30-Driver", "DPInst.exe")));
             Assert.StartsWith(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), dir);
             Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(dir), "snh.zip")));
-            Assert.Equal(dir, DriverInstaller.EnsurePackageAsync(server.Url + "drivers", "snh", null).Result);
+            Assert.Equal(dir, await DriverInstaller.EnsurePackageAsync(server.Url + "drivers", "snh", null));
             Assert.Equal(1, server.Requests);
         }
 
         [Fact]
-        public void EnsureFileAsync_DownloadsOnceThenUsesTheCache()
+        public async Task EnsureFileAsync_DownloadsOnceThenUsesTheCache()
         {
             using var server = Serve("/drivers/CH341SER.EXE", Encoding.UTF8.GetBytes("setup"));
 
-            string file = DriverInstaller.EnsureFileAsync(server.Url + "drivers", "CH341SER.EXE", null).Result;
+            string file = await DriverInstaller.EnsureFileAsync(server.Url + "drivers", "CH341SER.EXE", null);
 
             Assert.Equal("setup", File.ReadAllText(file));
-            Assert.Equal(file, DriverInstaller.EnsureFileAsync(server.Url + "drivers", "CH341SER.EXE", null).Result);
+            Assert.Equal(file, await DriverInstaller.EnsureFileAsync(server.Url + "drivers", "CH341SER.EXE", null));
             Assert.Equal(1, server.Requests);
         }
 
         [Fact]
-        public void A404_GivesNullAndIsLogged()
+        public async Task A404_GivesNullAndIsLogged()
         {
             using var server = Serve("/elsewhere", new byte[0]);
 
-            Assert.Null(DriverInstaller.EnsurePackageAsync(server.Url, "xrite", (t, c) => log.Add(t)).Result);
-            Assert.Null(DriverInstaller.EnsureFileAsync(server.Url, "vc_redist.x86.exe", (t, c) => log.Add(t)).Result);
+            Assert.Null(await DriverInstaller.EnsurePackageAsync(server.Url, "xrite", (t, c) => log.Add(t)));
+            Assert.Null(await DriverInstaller.EnsureFileAsync(server.Url, "vc_redist.x86.exe", (t, c) => log.Add(t)));
 
             Assert.Contains(log, l => l.StartsWith("下载失败 HTTP 404") && l.EndsWith("/xrite.zip"));
             Assert.Contains(log, l => l.StartsWith("下载失败 HTTP 404") && l.EndsWith("/vc_redist.x86.exe"));

@@ -1,5 +1,6 @@
 using System.Text;
 using bradelio.Utils;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests.Client
@@ -7,7 +8,7 @@ namespace Tests.Client
     public class HttpUtilTests
     {
         [Fact]
-        public void PostAsyncJson_ReturnsTheBodyOfA2xx()
+        public async Task PostAsyncJson_ReturnsTheBodyOfA2xx()
         {
             string received = null;
             using var server = new TestServer(ctx =>
@@ -17,8 +18,8 @@ namespace Tests.Client
                 ctx.Response.OutputStream.Write(body, 0, body.Length);
             });
 
-            var result = HttpUtil.PostAsyncJson(server.Url + "api", "{\"a\":1}",
-                new System.Collections.Generic.Dictionary<string, string> { { "Authorization", "token" } }).Result;
+            var result = await HttpUtil.PostAsyncJson(server.Url + "api", "{\"a\":1}",
+                new System.Collections.Generic.Dictionary<string, string> { { "Authorization", "token" } });
 
             Assert.True(result.Ok);
             Assert.Equal(200, result.StatusCode);
@@ -27,16 +28,16 @@ namespace Tests.Client
         }
 
         [Fact]
-        public void PostAsyncJson_ReportsA5xxOrNoServerAsNotOk()
+        public async Task PostAsyncJson_ReportsA5xxOrNoServerAsNotOk()
         {
             using var server = new TestServer(ctx => ctx.Response.StatusCode = 503);
 
-            var failed = HttpUtil.PostAsyncJson(server.Url + "api", "{}").Result;
+            var failed = await HttpUtil.PostAsyncJson(server.Url + "api", "{}");
             Assert.False(failed.Ok);
             Assert.Equal(503, failed.StatusCode);
             Assert.Equal("HTTP 503 Service Unavailable", failed.Body);
 
-            var unreachable = HttpUtil.PostAsyncJson("http://127.0.0.1:" + TestServer.FreePort() + "/api", "{}").Result;
+            var unreachable = await HttpUtil.PostAsyncJson("http://127.0.0.1:" + TestServer.FreePort() + "/api", "{}");
             Assert.False(unreachable.Ok);
             Assert.Equal(0, unreachable.StatusCode);
         }

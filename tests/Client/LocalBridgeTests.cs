@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using bradelio.Utils;
 using Xunit;
 
@@ -39,33 +40,33 @@ namespace Tests.Client
         }
 
         [Fact]
-        public void Health_AndPreflight_AndOtherPaths()
+        public async Task Health_AndPreflight_AndOtherPaths()
         {
             var health = new HttpRequestMessage(HttpMethod.Get, Url("/health"));
             health.Headers.Add("Origin", "https://page.example");
-            HttpResponseMessage response = http.Send(health);
-            Assert.Equal("{\"bridge\":true}", response.Content.ReadAsStringAsync().Result);
+            HttpResponseMessage response = await http.SendAsync(health);
+            Assert.Equal("{\"bridge\":true}", await response.Content.ReadAsStringAsync());
             Assert.Equal("https://page.example", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
 
-            response = http.Send(new HttpRequestMessage(HttpMethod.Options, Url("/ws")));
+            response = await http.SendAsync(new HttpRequestMessage(HttpMethod.Options, Url("/ws")));
             Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
             Assert.Equal("true", response.Headers.GetValues("Access-Control-Allow-Private-Network").Single());
 
-            Assert.Equal(HttpStatusCode.NotFound, http.GetAsync(Url("/other")).Result.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(Url("/other"))).StatusCode);
         }
 
         [Fact]
-        public void WebSocket_AnswersCommandsAndReceivesBroadcasts()
+        public async Task WebSocket_AnswersCommandsAndReceivesBroadcasts()
         {
             using var ws = new ClientWebSocket();
-            ws.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/ws"), CancellationToken.None).Wait();
+            await ws.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/ws"), CancellationToken.None);
 
-            Assert.Equal("{\"type\":\"measure-response\"}", Exchange(ws, "{\"cmd\":\"measure\"}"));
-            Assert.Equal("{\"type\":\"error\",\"error\":\"unknown-command\"}", Exchange(ws, "{\"cmd\":\"reboot\"}"));
+            Assert.Equal("{\"type\":\"measure-response\"}", await Exchange(ws, "{\"cmd\":\"measure\"}"));
+            Assert.Equal("{\"type\":\"error\",\"error\":\"unknown-command\"}", await Exchange(ws, "{\"cmd\":\"reboot\"}"));
             Assert.Contains(log, l => l.StartsWith("网页已连接"));
 
             bridge.Broadcast("{\"type\":\"instrument-push\"}");
-            Assert.Equal("{\"type\":\"instrument-push\"}", Receive(ws));
+            Assert.Equal("{\"type\":\"instrument-push\"}", await Receive(ws));
         }
 
         [Fact]
@@ -75,17 +76,17 @@ namespace Tests.Client
             Assert.Contains(log, l => l.StartsWith("端口 1023 不在允许范围"));
         }
 
-        private static string Exchange(ClientWebSocket ws, string command)
+        private static async Task<string> Exchange(ClientWebSocket ws, string command)
         {
-            ws.SendAsync(Encoding.UTF8.GetBytes(command), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-            return Receive(ws);
+            await ws.SendAsync(Encoding.UTF8.GetBytes(command), WebSocketMessageType.Text, true, CancellationToken.None);
+            return await Receive(ws);
         }
 
-        private static string Receive(ClientWebSocket ws)
+        private static async Task<string> Receive(ClientWebSocket ws)
         {
             var buffer = new byte[4096];
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-            WebSocketReceiveResult result = ws.ReceiveAsync(buffer, timeout.Token).Result;
+            WebSocketReceiveResult result = await ws.ReceiveAsync(buffer, timeout.Token);
             return Encoding.UTF8.GetString(buffer, 0, result.Count);
         }
     }
