@@ -29,6 +29,13 @@ internal static class ColorimeterSample
         }
     }
 
+    /// <summary>Whether an instrument is attached: the sample can be read.</summary>
+    public static bool Attached()
+    {
+        double[] sci, sce;
+        return TryRead(out sci, out sce);
+    }
+
     private static double[] Parse(string line)
     {
         double[] values = line.Split(new[] { ' ', ',', '\t' }, StringSplitOptions.RemoveEmptyEntries)

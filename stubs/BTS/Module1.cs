@@ -81,8 +81,7 @@ internal static unsafe class Module1
 
     public static int open(BTS.Spectrophotometer* p)
     {
-        double[] sci, sce;
-        if (!ColorimeterSample.TryRead(out sci, out sce)) return DeviceNotFound;
+        if (!ColorimeterSample.Attached()) return DeviceNotFound;
         Get(p).Open = true;
         return NoError;
     }
@@ -112,8 +111,7 @@ internal static unsafe class Module1
 
     public static int calibrate(BTS.Spectrophotometer* p, bool white)
     {
-        double[] sci, sce;
-        return ColorimeterSample.TryRead(out sci, out sce) ? NoError : DeviceNotFound;
+        return ColorimeterSample.Attached() ? NoError : DeviceNotFound;
     }
 
     /// <summary>

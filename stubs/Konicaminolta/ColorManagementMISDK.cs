@@ -95,8 +95,7 @@ namespace Konicaminolta
 
         public ReturnMessage Connect(int port)
         {
-            double[] sciCurve, sceCurve;
-            connected = port == InstrumentPort && ColorimeterSample.TryRead(out sciCurve, out sceCurve);
+            connected = port == InstrumentPort && ColorimeterSample.Attached();
             return Check(port);
         }
 

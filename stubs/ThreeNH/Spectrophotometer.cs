@@ -26,29 +26,23 @@ namespace ThreeNH
         private const string SimulatedMac = "00:00:00:00:00:01";
         private bool open;
 
-        private static bool Attached()
-        {
-            double[] sci, sce;
-            return ColorimeterSample.TryRead(out sci, out sce);
-        }
-
         public ErrorCode Open()
         {
-            if (!Attached()) return ErrorCode.DeviceNotFound;
+            if (!ColorimeterSample.Attached()) return ErrorCode.DeviceNotFound;
             open = true;
             return ErrorCode.Success;
         }
 
         public ErrorCode OpenDeviceByBleDongle(string port, string mac)
         {
-            if (!Attached() || mac != SimulatedMac) return ErrorCode.DeviceNotFound;
+            if (!ColorimeterSample.Attached() || mac != SimulatedMac) return ErrorCode.DeviceNotFound;
             open = true;
             return ErrorCode.Success;
         }
 
         public static ErrorCode ScanBleSlaves(string port, out BleSlaveDevice[] devices)
         {
-            devices = Attached()
+            devices = ColorimeterSample.Attached()
                 ? new[] { new BleSlaveDevice { MAC = SimulatedMac, Name = "YS3060" } }
                 : new BleSlaveDevice[0];
             return ErrorCode.Success;

@@ -75,8 +75,7 @@ namespace TsComm
         public ErrorCode Open()
         {
             Close();
-            double[] sci, sce;
-            if (!ColorimeterSample.TryRead(out sci, out sce)) return ErrorCode.DeviceNotFound;
+            if (!ColorimeterSample.Attached()) return ErrorCode.DeviceNotFound;
             IsOpen = true;
             sampleWritten = SampleWritten();
             keyWatch = new Timer(_ => WatchKey(), null, 200, 200);
@@ -104,8 +103,7 @@ namespace TsComm
         public ErrorCode GetDeviceInfo(out DeviceInfo info)
         {
             info = null;
-            double[] sci, sce;
-            if (!IsOpen || !ColorimeterSample.TryRead(out sci, out sce)) return ErrorCode.DeviceNotFound;
+            if (!IsOpen || !ColorimeterSample.Attached()) return ErrorCode.DeviceNotFound;
             info = new DeviceInfo { Model = "ST70", Sn = "SIM00001" };
             return ErrorCode.Success;
         }

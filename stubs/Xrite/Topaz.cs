@@ -51,8 +51,7 @@ namespace Xrite.Device_ManagedCpp.TopazManaged
 
         public uint connect()
         {
-            double[] sci, sce;
-            connected = ColorimeterSample.TryRead(out sci, out sce);
+            connected = ColorimeterSample.Attached();
             return Reply(connected ? Answer.OK : Answer.NotConnected);
         }
 
