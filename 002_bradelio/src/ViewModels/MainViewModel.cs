@@ -613,13 +613,14 @@ namespace bradelio.ViewModels
         }
 
         /// <summary>
-        /// Regularly execute GetNetworkStateAndUserInfo method
+        /// Regularly execute GetNetworkStateAndUserInfo and RefreshConnection
         /// </summary>
         private void Start() {
             timer = new Timer();
             timer.Elapsed += new ElapsedEventHandler(GetNetworkStateAndUserInfo);
-            // The timer fires every 8 seconds on a thread-pool thread; it only refreshes
-            // NetworkState.
+            timer.Elapsed += (sender, e) => RefreshConnection();
+            // The timer fires every 8 seconds on a thread-pool thread; it refreshes NetworkState
+            // and the connection indicator.
             timer.Interval = 8000;
             timer.Enabled = true;
         }
