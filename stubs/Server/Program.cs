@@ -1,11 +1,16 @@
 // Stand-in for the web service the client uploads to (Syncer → HttpUtil), which cannot be had
 // here. It listens on 127.0.0.1:8090 (App.config's Url) and answers the two calls Syncer makes
 // with the Result<T> JSON that Syncer reads: Code 200 on success, another Code otherwise.
+// GET /index stands for the page after login: its calltuboc://tcctoken/ link carries a new token.
+// Any other GET is a file under files/ beside this one (drivers, update.xml), or 404.
 using System;
 using System.IO;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
+
+string files = Path.Combine(Path.GetDirectoryName(SourceFile()), "files");
 
 var listener = new HttpListener();
 listener.Prefixes.Add("http://127.0.0.1:8090/");
@@ -18,8 +23,21 @@ while (true)
     string token = ctx.Request.Headers["Authorization"];
     string path = ctx.Request.HttpMethod + " " + ctx.Request.Url.AbsolutePath;
     object reply;
+    if (path == "GET /index")
+    {
+        string link = "calltuboc://tcctoken/" + Guid.NewGuid().ToString("N");
+        Reply(ctx, "text/html; charset=utf-8", Encoding.UTF8.GetBytes(
+            "<!DOCTYPE html><html><body><a href=\"" + link + "\">测色</a></body></html>"));
+        continue;
+    }
     if (path != "POST /api/c/colorimeter/v2/syncProductInfosByDevice" && path != "GET /api/c/user/getInfo")
     {
+        string file = Path.Combine(files, ctx.Request.Url.LocalPath.TrimStart('/'));
+        if (path.StartsWith("GET ") && File.Exists(file))
+        {
+            Reply(ctx, "application/octet-stream", File.ReadAllBytes(file));
+            continue;
+        }
         ctx.Response.StatusCode = 404;
         ctx.Response.Close();
         continue;
@@ -46,8 +64,14 @@ while (true)
             reply = new { code = 400, message = "body is not JSON", data = false };
         }
     }
-    byte[] buffer = JsonSerializer.SerializeToUtf8Bytes(reply);
-    ctx.Response.ContentType = "application/json";
+    Reply(ctx, "application/json", JsonSerializer.SerializeToUtf8Bytes(reply));
+}
+
+static void Reply(HttpListenerContext ctx, string contentType, byte[] buffer)
+{
+    ctx.Response.ContentType = contentType;
     ctx.Response.OutputStream.Write(buffer, 0, buffer.Length);
     ctx.Response.Close();
 }
+
+static string SourceFile([CallerFilePath] string path = "") => path;

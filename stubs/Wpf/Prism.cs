@@ -28,11 +28,6 @@ namespace Prism.Mvvm
         public static readonly DependencyProperty AutoWireViewModelProperty = DependencyProperty.RegisterAttached(
             "AutoWireViewModel", typeof(bool), typeof(ViewModelLocator), new PropertyMetadata(false, AutoWire));
 
-        public static bool GetAutoWireViewModel(DependencyObject obj)
-        {
-            return (bool)obj.GetValue(AutoWireViewModelProperty);
-        }
-
         public static void SetAutoWireViewModel(DependencyObject obj, bool value)
         {
             obj.SetValue(AutoWireViewModelProperty, value);
