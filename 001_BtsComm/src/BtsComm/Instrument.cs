@@ -9,8 +9,8 @@ namespace BtsComm
     public class Instrument : IDisposable
     {
         /// <summary>
-        /// Null means no native object is held. Every public call checks IsOpen before this pointer
-        /// reaches native code.
+        /// Null means no native object is held. Every public call but Close checks IsOpen before
+        /// this pointer reaches native code; Close only checks that it is set.
         /// </summary>
         unsafe BTS.Spectrophotometer* spectrophotometer_;
 
@@ -52,10 +52,10 @@ namespace BtsComm
         /// <summary>
         /// 析构
         /// </summary>
-        private void OnFinalize()
+        private unsafe void OnFinalize()
         {
-            // Acts only while the device is open, so a repeated call does nothing.
-            if (IsOpen)
+            // Acts only while a native object is held, so a repeated call does nothing.
+            if (spectrophotometer_ != default(BTS.Spectrophotometer*))
             {
                 Close();
             }
@@ -66,7 +66,8 @@ namespace BtsComm
         /// </summary>
         public unsafe void Close()
         {
-            if (IsOpen)
+            // A native object whose connection was lost is released too, not only an open one.
+            if (spectrophotometer_ != default(BTS.Spectrophotometer*))
             {
                 // The device is closed before the native object is disposed and its memory
                 // released. Reversing the order would close through a released object.
@@ -366,12 +367,12 @@ namespace BtsComm
             return (result);
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             // Only an explicit Dispose closes here. The disposing == false path touches nothing.
             if (disposing)
             {
-                if (IsOpen == (true))
+                if (spectrophotometer_ != default(BTS.Spectrophotometer*))
                 {
                     Close();
                 }
