@@ -48,6 +48,25 @@ namespace Tests.Client
         }
 
         [Fact]
+        public async Task EnsurePackageAsync_LeavesNoPartlyExtractedPackage()
+        {
+            // The second entry needs a folder where the first one put a file, so extraction stops midway.
+            var zip = new MemoryStream();
+            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            {
+                archive.CreateEntry("DPInst.exe").Open().Dispose();
+                archive.CreateEntry("DPInst.exe/readme.txt").Open().Dispose();
+            }
+            using var server = Serve("/snh.zip", zip.ToArray());
+
+            Assert.Null(await DriverInstaller.EnsurePackageAsync(server.Url, "snh", (t, c) => log.Add(t)));
+            Assert.Null(await DriverInstaller.EnsurePackageAsync(server.Url, "snh", (t, c) => log.Add(t)));
+
+            Assert.Contains(log, l => l.StartsWith("解压驱动包失败"));
+            Assert.Equal(2, server.Requests);
+        }
+
+        [Fact]
         public async Task EnsureFileAsync_DownloadsOnceThenUsesTheCache()
         {
             using var server = Serve("/drivers/CH341SER.EXE", Encoding.UTF8.GetBytes("setup"));

@@ -16,6 +16,7 @@ namespace Tests.Client
     {
         private readonly LocalBridge bridge = new LocalBridge
         {
+            AllowedOrigin = "https://page.example",
             OnHealthRequested = () => "{\"bridge\":true}",
             OnMeasureRequested = () => "{\"type\":\"measure-response\"}",
         };
@@ -53,12 +54,18 @@ namespace Tests.Client
             Assert.Equal("true", response.Headers.GetValues("Access-Control-Allow-Private-Network").Single());
 
             Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(Url("/other"))).StatusCode);
+
+            // A page of another site is refused.
+            var foreign = new HttpRequestMessage(HttpMethod.Get, Url("/health"));
+            foreign.Headers.Add("Origin", "https://other.example");
+            Assert.Equal(HttpStatusCode.Forbidden, (await http.SendAsync(foreign)).StatusCode);
         }
 
         [Fact]
         public async Task WebSocket_AnswersCommandsAndReceivesBroadcasts()
         {
             using var ws = new ClientWebSocket();
+            ws.Options.SetRequestHeader("Origin", "https://page.example");
             await ws.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/ws"), CancellationToken.None);
 
             Assert.Equal("{\"type\":\"measure-response\"}", await Exchange(ws, "{\"cmd\":\"measure\"}"));
@@ -67,6 +74,12 @@ namespace Tests.Client
 
             bridge.Broadcast("{\"type\":\"instrument-push\"}");
             Assert.Equal("{\"type\":\"instrument-push\"}", await Receive(ws));
+
+            // A page of another site can neither connect nor measure.
+            using var foreign = new ClientWebSocket();
+            foreign.Options.SetRequestHeader("Origin", "https://other.example");
+            await Assert.ThrowsAsync<WebSocketException>(() =>
+                foreign.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/ws"), CancellationToken.None));
         }
 
         [Fact]

@@ -30,6 +30,22 @@ namespace Tests.Client
         }
 
         [Fact]
+        public void StartMeasureMode_WithoutAngleNames_NamesTheAnglesByIndex()
+        {
+            // Connected before the instrument was attached, so the device information has no angles.
+            SampleFile.None();
+            var topazer = new Topazer();
+            topazer.Connect();
+            SampleFile.Use(SampleFile.Flat(0.5));
+            topazer.Device.connect();
+            Assert.True(topazer.AddJob("job3", "job3"));
+
+            MeasurementItem item = Assert.Single(topazer.StartMeasureMode("job3"));
+
+            Assert.Equal(new[] { "0", "1", "2" }, item.Ma9x.Select(g => g.Geometry));
+        }
+
+        [Fact]
         public void GetJobResult_GivesNothingForAnEmptyNameOrAJobNotYetMeasured()
         {
             SampleFile.Use(SampleFile.Flat(0.5));

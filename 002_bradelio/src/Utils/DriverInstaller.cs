@@ -60,12 +60,14 @@ namespace bradelio.Utils
                 log?.Invoke("安全软件拦截了自动解压（常见于360主动防御）", "#F00");
                 log?.Invoke("驱动包已下载到：" + zip + "，请手动解压后运行里面的安装程序", "#E6A23C");
                 OpenContainingFolder(zip, log);
+                try { Directory.Delete(dir, true); } catch { } // 解到半截的目录不能当成完整的包
                 return null;
             }
             catch (Exception ex)
             {
                 log?.Invoke("解压驱动包失败：" + ex.Message, "#F00");
                 try { File.Delete(zip); } catch { }
+                try { Directory.Delete(dir, true); } catch { }
                 return null;
             }
         }
@@ -134,7 +136,7 @@ namespace bradelio.Utils
                     Verb = "runas", // 主动申请管理员身份
                 };
                 if (arguments != null) psi.Arguments = arguments;
-                Process.Start(psi)?.WaitForExit();
+                using (var process = Process.Start(psi)) process?.WaitForExit();
                 return true;
             }
             catch (Win32Exception ex) when (ex.NativeErrorCode == 1223) // ERROR_CANCELLED：用户点了否

@@ -33,6 +33,7 @@ namespace bradelio.Utils
         public Func<string> OnMeasureRequested;   // 返回测量结果 JSON
         public Action<string, string> Log;        // 日志回调
         public Func<string> OnHealthRequested;    // 返回健康检查 JSON
+        public string AllowedOrigin;              // 本服务网页的来源,如 https://host
 
         private class Client
         {
@@ -135,6 +136,14 @@ namespace bradelio.Utils
             try
             {
                 string origin = ctx.Request.Headers["Origin"];
+
+                // 浏览器总会带上 Origin:别的网站的网页一律拒绝(不带 Origin 的本机程序照常)
+                if (!string.IsNullOrEmpty(origin) && !string.Equals(origin, AllowedOrigin, StringComparison.OrdinalIgnoreCase))
+                {
+                    ctx.Response.StatusCode = 403;
+                    ctx.Response.Close();
+                    return;
+                }
 
                 // ---- CORS 预检 & PNA ----
                 if (ctx.Request.HttpMethod == "OPTIONS")

@@ -12,6 +12,7 @@ namespace bradelio.Utils
                 NetworkInterface[] nis = NetworkInterface.GetAllNetworkInterfaces();
                 for (int i = 0; i < nis.Length; i++)
                 {
+                    if (nis[i].NetworkInterfaceType == NetworkInterfaceType.Loopback || nis[i].NetworkInterfaceType == NetworkInterfaceType.Tunnel) continue;
                     return BitConverter.ToString(nis[i].GetPhysicalAddress().GetAddressBytes());
                 }
             }

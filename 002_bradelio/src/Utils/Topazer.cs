@@ -196,14 +196,14 @@ namespace bradelio.Utils
                         Timestamp = (dtVendor1.ToUniversalTime().Ticks / 10000000) - 62135596800,
                     };
                     var geometryResults1 = new List<GeometryResult>();
-                    for (int angleIndex = 0; angleIndex < Info.Angles.Count(); angleIndex++)
+                    for (int angleIndex = 0; angleIndex < (Info?.Angles?.Count() ?? sample.LabCh.Length); angleIndex++)
                     {
                         // An L value below -0.5 marks the first unused angle slot; it and every
                         // later angle are skipped.
                         if (sample.LabCh[angleIndex][0] < -0.5f)
                             break;
                         string angle = string.Format("{0}", angleIndex);
-                        if (Info.Angles != null && angleIndex < Info.Angles.Count())
+                        if (Info?.Angles != null && angleIndex < Info.Angles.Count())
                         {
                             angle = Info.Angles[angleIndex];
                         }
@@ -237,12 +237,12 @@ namespace bradelio.Utils
                             Timestamp = (dt.ToUniversalTime().Ticks / 10000000) - 62135596800,
                         };
                         var geometryResults = new List<GeometryResult>();
-                        for (int angleIndex = 0; angleIndex < Info.Angles.Count(); angleIndex++)
+                        for (int angleIndex = 0; angleIndex < (Info?.Angles?.Count() ?? data.LabCh.Length); angleIndex++)
                         {
                             if (data.LabCh[angleIndex][0] < -0.5f)
                                 break;
                             string angle = string.Format("{0}", angleIndex);
-                            if (Info.Angles != null && angleIndex < Info.Angles.Count())
+                            if (Info?.Angles != null && angleIndex < Info.Angles.Count())
                             {
                                 angle = Info.Angles[angleIndex];
                             }

@@ -16,9 +16,9 @@ namespace bradelio.Utils
             foreach (string port in SerialPort.GetPortNames())
             {
                 // Backslashes and quotes are escaped so the port name cannot break the WQL string
-                // literal.
+                // literal. The caption ends in "(COMn)", so COM1 does not match COM10.
                 string escapedPort = port.Replace("\\", "\\\\").Replace("'", "\\'");
-                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE Caption LIKE '%" + escapedPort + "%'"))
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE Caption LIKE '%(" + escapedPort + ")%'"))
                 {
                     foreach (ManagementObject m in searcher.Get())
                     {

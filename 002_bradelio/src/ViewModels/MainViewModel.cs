@@ -935,13 +935,15 @@ namespace bradelio.ViewModels
                 // not switch brands midway or cache the wrong one.
                 string deviceType = SelectedDeviceType;
                 bool ok = false;
+                // Every job but ST's holds sdkLock throughout, so a brand change cannot close its
+                // instrument mid-measurement; ST's handler takes the lock itself.
                 if (deviceType.Equals("snh"))
                 {
-                    ok = spectrophotometerHandle(token);
+                    lock (sdkLock) { ok = spectrophotometerHandle(token); }
                 }
                 else if (deviceType.Equals("snh-YS60"))
                 {
-                    ok = snhYS60Handle(token);
+                    lock (sdkLock) { ok = snhYS60Handle(token); }
                 }
                 else if (deviceType.Equals("snh-ST700d"))
                 {
@@ -949,11 +951,11 @@ namespace bradelio.ViewModels
                 }
                 else if (deviceType.Equals("xrite"))
                 {
-                    ok = topazerHandle(token);
+                    lock (sdkLock) { ok = topazerHandle(token); }
                 }
                 else if (deviceType.Equals("mnd-cm23d"))
                 {
-                    ok = handleCM23d(token);
+                    lock (sdkLock) { ok = handleCM23d(token); }
                 }
                 // 只在测色成功后固化品牌，避免登录态探测结果反向污染设置
                 if (ok) SetDeviceBrandTypeCache(deviceType);
@@ -1363,8 +1365,9 @@ namespace bradelio.ViewModels
         /// <returns></returns>
         public bool topazerHandle(string token)
         {
-            // A new Topazer is created for every job. The previous one is only disconnected
-            // through the upload or timeout paths or CloseAllInstrumentsLocked.
+            // A new Topazer is created for every job. Once connected, every way out of the job
+            // (upload, timeout, refused job, empty result) disconnects it, as does
+            // CloseAllInstrumentsLocked.
             this.topazer = new Topazer();
             uint ret = this.topazer.Connect();
             if (0x0003301 != ret)
@@ -1387,6 +1390,7 @@ namespace bradelio.ViewModels
             {
                 addLog("设备已在测色中，请先在设备上退出测色", "#F00");
                 UploadErrorInfo(token, "设备已在测色中，请先在设备上退出测色");
+                this.topazer.DisConnect();
                 return false;
             }
             this.topazer.Device.startMeasureMode(jobId);
@@ -1413,7 +1417,8 @@ namespace bradelio.ViewModels
                 }
             } while (isInMeasureMode);
             List<MeasurementItem> measurementItems = this.topazer.GetJobResult(jobId, "MaXX", 1);
-            // An empty result still returns true without uploading.
+            // An empty result is a failure: nothing is uploaded, and the job is deleted and the
+            // device disconnected as on the timeout path.
             if (measurementItems != null && measurementItems.Count > 0)
             {
                 addLog("等待上传数据", "#E6A23C");
@@ -1427,6 +1432,14 @@ namespace bradelio.ViewModels
                 }, new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() });
                 System.Console.WriteLine(labData);
                 UploadData(labData, jobId, token);
+            }
+            else
+            {
+                addLog("未读取到测色数据", "#F00");
+                UploadErrorInfo(token, "未读取到测色数据");
+                this.topazer.DeleteJob(jobId);
+                this.topazer.DisConnect();
+                return false;
             }
             return true;
         }
@@ -1486,6 +1499,7 @@ namespace bradelio.ViewModels
             if (!ret.IsNormalCode())
             {
                 System.Console.WriteLine("Error:{0:d} GetInstrumentInfo Ex", ret.errorCode);
+                this.sdk.DisConnect(in_com);
                 return "获取设备信息错误";
             }
             // Only CM-23d, CM-25d and CM-26d are accepted; any other model is disconnected.
@@ -1704,7 +1718,7 @@ namespace bradelio.ViewModels
                 }
                 this.sdk.DisConnect(in_com);
                 mndConnectedPort = null;
-                return "";
+                return "读取最新数据失败";
             }
             this.sdk.DisConnect(in_com);
             System.Console.WriteLine("Error:{0:d} ReadAllLatestData Spec", ret.errorCode);
@@ -1778,6 +1792,7 @@ namespace bradelio.ViewModels
                     bridge.Log = addLog;
                     bridge.OnMeasureRequested = MeasureForBridge;
                     bridge.OnHealthRequested = HealthForBridge;
+                    bridge.AllowedOrigin = ConfigurationManager.AppSettings["Agreement"] + "://" + ConfigurationManager.AppSettings["Url"];
                     instrument.MeasurementResultReceived += OnInstrumentPush;
                 }
                 // If binding fails, false is returned before the instrument is opened.

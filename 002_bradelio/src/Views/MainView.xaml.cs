@@ -122,6 +122,8 @@ public partial class MainView : Window
     protected override void OnClosed(EventArgs e)
     {
         view?.disconnect();
+        trayIcon?.Dispose();
+        base.OnClosed(e);
     }
 
     /// <summary>
