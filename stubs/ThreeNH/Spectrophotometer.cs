@@ -1,6 +1,6 @@
 // Stand-in for the ThreeNH SDK (YS30 series), which no registry serves: it simulates the instrument
 // on the sample that COLORIMETER_SAMPLE names (stubs/ColorimeterSample.cs). Its enums and result
-// structs are the project's own, in 002_bradelio/src/ThreeNH/ThreeNH.cs.
+// structs are the project's own, in bradelio/src/ThreeNH/ThreeNH.cs.
 namespace ThreeNH
 {
     public class BleSlaveDevice

@@ -1,4 +1,4 @@
-// Stand-in for Prism (Prism.Core / Prism.Wpf), not served here: the members 002_bradelio uses.
+// Stand-in for Prism (Prism.Core / Prism.Wpf), not served here: the members bradelio uses.
 using System;
 using System.ComponentModel;
 using System.Windows;
