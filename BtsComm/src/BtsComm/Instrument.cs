@@ -72,12 +72,8 @@ namespace BtsComm
                 // The device is closed before the native object is disposed and its memory
                 // released. Reversing the order would close through a released object.
                 Module1.Close(spectrophotometer_);
-                BTS.Spectrophotometer* tmpPtr;
-                if ((tmpPtr = spectrophotometer_) != default(BTS.Spectrophotometer*))
-                {
-                    Module1.Dispose(tmpPtr);
-                    Module1.delete((void*)tmpPtr, 4u);
-                }
+                Module1.Dispose(spectrophotometer_);
+                Module1.delete(spectrophotometer_, 4u);
 
                 // Cleared so that IsOpen reads false afterwards and a second Close does nothing.
                 spectrophotometer_ = null;
@@ -109,7 +105,7 @@ namespace BtsComm
                 }
 
                 GC.KeepAlive(this);
-                return (result);
+                return result;
             }
         }
 
@@ -130,11 +126,11 @@ namespace BtsComm
             {
                 // A failed open leaves no native object behind.
                 Module1.Dispose(pBts);
-                Module1.delete((void*)pBts, 4u);
+                Module1.delete(pBts, 4u);
             }
 
             GC.KeepAlive(this);
-            return (result);
+            return result;
         }
 
         /// <summary>
@@ -143,9 +139,9 @@ namespace BtsComm
         public unsafe ErrorCode GetDeviceInfo(out DeviceInfo deviceInfo)
         {
             deviceInfo = null;
-            if (IsOpen == (false))
+            if (!IsOpen)
             {
-                return (ErrorCode.DeviceNotOpen);
+                return ErrorCode.DeviceNotOpen;
             }
 
             string model, optical, sn, softwareVersion, hardwareVersion, whiteBoardNumber, blackBucketNumber;
@@ -166,7 +162,7 @@ namespace BtsComm
             }
 
             GC.KeepAlive(this);
-            return (result);
+            return result;
         }
 
         /// <summary>
@@ -175,9 +171,9 @@ namespace BtsComm
         public unsafe ErrorCode MeasureStandard(out StandardRecord record)
         {
             record = null;
-            if (IsOpen == (false))
+            if (!IsOpen)
             {
-                return (ErrorCode.DeviceNotOpen);
+                return ErrorCode.DeviceNotOpen;
             }
 
             // Each buffer takes the spectral data followed by X, Y, Z, L, a, b.
@@ -197,7 +193,7 @@ namespace BtsComm
             }
 
             GC.KeepAlive(this);
-            return (result);
+            return result;
         }
 
         private static unsafe ColorData ToColorData(double* values)
@@ -214,9 +210,9 @@ namespace BtsComm
 
         public unsafe ErrorCode CalibrateWhite()
         {
-            if (IsOpen == (false))
+            if (!IsOpen)
             {
-                return (ErrorCode.DeviceNotOpen);
+                return ErrorCode.DeviceNotOpen;
             }
 
             // true selects the white calibration; CalibrateBlack passes false. The native result
@@ -224,91 +220,91 @@ namespace BtsComm
             // number.
             ErrorCode result = (ErrorCode)Module1.calibrate(spectrophotometer_, true);
             GC.KeepAlive(this);
-            return (result);
+            return result;
         }
 
         public unsafe ErrorCode CalibrateBlack()
         {
-            if (IsOpen == (false))
+            if (!IsOpen)
             {
-                return (ErrorCode.DeviceNotOpen);
+                return ErrorCode.DeviceNotOpen;
             }
 
             ErrorCode result = (ErrorCode)Module1.calibrate(spectrophotometer_, false);
             GC.KeepAlive(this);
-            return (result);
+            return result;
         }
 
 
         public unsafe ErrorCode DeleteStandard(uint standardId)
         {
-            if (IsOpen == (false))
+            if (!IsOpen)
             {
-                return (ErrorCode.DeviceNotOpen);
+                return ErrorCode.DeviceNotOpen;
             }
 
             ErrorCode result = (ErrorCode)Module1.deleteStandard(spectrophotometer_, standardId);
             GC.KeepAlive(this);
-            return (result);
+            return result;
         }
 
 
         public unsafe ErrorCode DeleteStandardByIndex(uint standardIndex)
         {
-            if (IsOpen == (false))
+            if (!IsOpen)
             {
-                return (ErrorCode.DeviceNotOpen);
+                return ErrorCode.DeviceNotOpen;
             }
 
             ErrorCode result = (ErrorCode)Module1.deleteStandardByIndex(spectrophotometer_, standardIndex);
             GC.KeepAlive(this);
-            return (result);
+            return result;
         }
 
         public unsafe ErrorCode DeleteAllRecords()
         {
-            if (IsOpen == (false))
+            if (!IsOpen)
             {
-                return (ErrorCode.DeviceNotOpen);
+                return ErrorCode.DeviceNotOpen;
             }
 
             // This is the same native call as DeleteStandard, with uint.MaxValue as the id.
             // DeleteStandard(uint.MaxValue) therefore does exactly this.
             ErrorCode result = (ErrorCode)Module1.deleteStandard(spectrophotometer_, uint.MaxValue);
             GC.KeepAlive(this);
-            return (result);
+            return result;
         }
 
         public unsafe ErrorCode DeleteAllSamples()
         {
-            if (IsOpen == (false))
+            if (!IsOpen)
             {
-                return (ErrorCode.DeviceNotOpen);
+                return ErrorCode.DeviceNotOpen;
             }
 
             // This matches DeleteSample(uint.MaxValue, uint.MaxValue).
             ErrorCode result = (ErrorCode)Module1.deleteSample(spectrophotometer_, uint.MaxValue,
                 uint.MaxValue);
             GC.KeepAlive(this);
-            return (result);
+            return result;
         }
 
 
         public unsafe ErrorCode DeleteSample(uint standardId, uint sampleIndex)
         {
-            if (IsOpen == (false))
+            if (!IsOpen)
             {
-                return (ErrorCode.DeviceNotOpen);
+                return ErrorCode.DeviceNotOpen;
             }
 
             ErrorCode result = (ErrorCode)Module1.deleteSample(spectrophotometer_, standardId, sampleIndex);
             GC.KeepAlive(this);
-            return (result);
+            return result;
         }
 
         public unsafe ErrorCode SetMeasurementParameter(MeasurementParameter param, object value)
         {
-            byte tmp;
+            byte byteValue;
             // value must unbox to the type its case casts to, and bool for TransmissionFlag.
             // Another boxed type throws InvalidCastException, and null throws
             // NullReferenceException. These checks run before the IsOpen test, so bad arguments
@@ -316,55 +312,55 @@ namespace BtsComm
             switch (param)
             {
                 case MeasurementParameter.TransmissionFlag:
-                    tmp = ((bool)value ? (byte) 1 : (byte) 0);
+                    byteValue = ((bool)value ? (byte) 1 : (byte) 0);
                     break;
                 case MeasurementParameter.ScMode:
                     // The byte cast is unchecked, so an undefined value such as (ScMode)300
                     // arrives as 44.
-                    tmp = (byte) ((ScMode) value);
+                    byteValue = (byte) ((ScMode) value);
                     break;
                 case MeasurementParameter.LensSwitchMode:
-                    tmp = (byte) ((LensSwitchMode) value);
+                    byteValue = (byte) ((LensSwitchMode) value);
                     break;
                 case MeasurementParameter.LensPosition:
-                    tmp = (byte) ((LensPos) value);
+                    byteValue = (byte) ((LensPos) value);
                     break;
                 case MeasurementParameter.MeasurementAperture:
-                    tmp = (byte) ((Aperture) value);
+                    byteValue = (byte) ((Aperture) value);
                     break;
                 case MeasurementParameter.UvMode:
-                    tmp = (byte) ((UvMode) value);
+                    byteValue = (byte) ((UvMode) value);
                     break;
                 case MeasurementParameter.StandardIlluminant:
-                    tmp = (byte) ((StandardIlluminant) value);
+                    byteValue = (byte) ((StandardIlluminant) value);
                     break;
                 case MeasurementParameter.StandardObserver:
-                    tmp = (byte) ((StandardObserver) value);
+                    byteValue = (byte) ((StandardObserver) value);
                     break;
                 case MeasurementParameter.ColorSpace:
-                    tmp = (byte) ((ColorSpace) value);
+                    byteValue = (byte) ((ColorSpace) value);
                     break;
                 case MeasurementParameter.ColorDiffFormula:
-                    tmp = (byte) ((ColorDiffFormula) value);
+                    byteValue = (byte) ((ColorDiffFormula) value);
                     break;
                 case MeasurementParameter.ColorIndex:
-                    tmp = (byte) ((ColorIndex) value);
+                    byteValue = (byte) ((ColorIndex) value);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("param");
             }
 
-            if (IsOpen == (false))
+            if (!IsOpen)
             {
-                return (ErrorCode.DeviceNotOpen);
+                return ErrorCode.DeviceNotOpen;
             }
 
             // param is passed by number, which relies on both MeasurementParameter enums having
             // the same member order.
             ErrorCode result = (ErrorCode)Module1.setMeasurementParameter(spectrophotometer_,
-                (BTS.MeasurementParameter)param, tmp);
+                (BTS.MeasurementParameter)param, byteValue);
             GC.KeepAlive(this);
-            return (result);
+            return result;
         }
 
         protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

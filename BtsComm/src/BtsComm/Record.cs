@@ -275,7 +275,7 @@ namespace BtsComm
         {
             get
             {
-                return (tolerance_);
+                return tolerance_;
             }
             set
             {

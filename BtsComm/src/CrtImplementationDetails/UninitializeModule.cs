@@ -132,14 +132,14 @@ namespace CrtImplementationDetails
         [SecuritySafeCritical]
         internal void AddHandler(EventHandler handler)
         {
-            var flag = false;
+            var lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                // flag turns true only once the lock is actually taken, so the finally block
+                // lockTaken turns true only once the lock is actually taken, so the finally block
                 // releases only a lock that is held.
-                Monitor.Enter(@lock, ref flag);
+                Monitor.Enter(@lock, ref lockTaken);
                 // The handler is prepared now so it can run inside the constrained region at
                 // unload time.
                 RuntimeHelpers.PrepareDelegate(handler);
@@ -147,7 +147,7 @@ namespace CrtImplementationDetails
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(@lock);
                 }
@@ -174,7 +174,7 @@ namespace CrtImplementationDetails
         [PrePrepareMethod, SecurityCritical]
         private void SingletonDomainUnload(object source, EventArgs arguments)
         {
-            var flag = false;
+            var lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
@@ -182,7 +182,7 @@ namespace CrtImplementationDetails
                 // The lock is held while all handlers run. Monitor is reentrant, so a handler that
                 // calls AddHandler on this thread would push during enumeration, and the
                 // enumerator would throw InvalidOperationException.
-                Monitor.Enter(@lock, ref flag);
+                Monitor.Enter(@lock, ref lockTaken);
                 var enumerator = GetEnumerator();
                 try
                 {
@@ -202,7 +202,7 @@ namespace CrtImplementationDetails
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(@lock);
                 }
