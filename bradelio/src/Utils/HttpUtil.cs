@@ -29,25 +29,25 @@ public class HttpUtil
 					httpRequestMessage.Headers.TryAddWithoutValidation(item.Key, item.Value);
 				}
 			}
-			HttpRequestMessage httpRequestMessage2 = httpRequestMessage;
-			httpRequestMessage2.Content = new StringContent(json, Encoding.UTF8, "application/json");
-			HttpRequestMessage request = httpRequestMessage2;
-			using HttpResponseMessage response = await client.SendAsync(request);
+			httpRequestMessage.Content = new StringContent(json, Encoding.UTF8, "application/json");
+			using HttpResponseMessage response = await client.SendAsync(httpRequestMessage);
 			string text = await response.Content.ReadAsStringAsync();
 			// On a non-success status the reply text is dropped, and Body carries only "HTTP
 			// <code> <reason>", e.g. "HTTP 404 Not Found".
 			if (!response.IsSuccessStatusCode)
 			{
-				PostResult postResult = new PostResult();
-				postResult.StatusCode = (int)response.StatusCode;
-				postResult.Body = "HTTP " + (int)response.StatusCode + " " + response.ReasonPhrase;
-				return postResult;
+				return new PostResult
+				{
+					StatusCode = (int)response.StatusCode,
+					Body = "HTTP " + (int)response.StatusCode + " " + response.ReasonPhrase
+				};
 			}
-			PostResult postResult2 = new PostResult();
-			postResult2.Ok = true;
-			postResult2.StatusCode = (int)response.StatusCode;
-			postResult2.Body = text;
-			return postResult2;
+			return new PostResult
+			{
+				Ok = true,
+				StatusCode = (int)response.StatusCode,
+				Body = text
+			};
 		}
 		catch (Exception ex)
 		{
@@ -73,8 +73,7 @@ public class HttpUtil
 		using HttpResponseMessage response = await client.SendAsync(httpRequestMessage);
 		// Unlike PostAsyncJson, a non-success status or a timeout throws to the caller.
 		response.EnsureSuccessStatusCode();
-		string result = await response.Content.ReadAsStringAsync();
-		return result;
+		return await response.Content.ReadAsStringAsync();
 	}
 
 	/// <summary>
@@ -82,11 +81,12 @@ public class HttpUtil
 	/// </summary>
 	static HttpUtil()
 	{
-		HttpClient httpClient = new HttpClient(new HttpClientHandler
+		client = new HttpClient(new HttpClientHandler
 		{
 			UseCookies = false
-		});
-		httpClient.Timeout = TimeSpan.FromSeconds(5.0);
-		client = httpClient;
+		})
+		{
+			Timeout = TimeSpan.FromSeconds(5.0)
+		};
 	}
 }
