@@ -61,13 +61,13 @@ namespace bradelio.Utils
             {
                 var answer = Device.getDeviceInformation(ref serial, ref whiteTile, ref calibration, ref version, ref angles);
                 this.handleAnswer("getDeviceInformation",answer);
-                if(answer == 13057)
+                if(answer == (uint)Answer.OK)
                 {
                     foreach (var item in angles)
                     {
                     }  
                 }
-                var result = new DeviceInfo()
+                return new DeviceInfo()
                 {
                     Angles = angles,
                     CalibrationDate = calibration,
@@ -75,7 +75,6 @@ namespace bradelio.Utils
                     SerialNumber = serial,
                     WhiteTile = whiteTile,
                 };
-                return result;
             }
             catch (Exception ex)
             {
@@ -97,14 +96,14 @@ namespace bradelio.Utils
         }
 
         /// <summary>
-        /// True only when the device answers 13057; any other code or an exception gives false.
+        /// True only when the device answers OK; any other code or an exception gives false.
         /// </summary>
         public bool AddJob(string identifier,string name)
         {
             try
             {
                 var answer = Device.AddJob(identifier, name, 1);
-                if (answer == 13057)
+                if (answer == (uint)Answer.OK)
                 {
                     return true;
                 }
@@ -148,7 +147,7 @@ namespace bradelio.Utils
         {
             Job[]? jobs = null;
             var answer = Device.GetJobList(ref jobs);
-            if (answer == 13057 && jobs != null && jobs.Length > 0)
+            if (answer == (uint)Answer.OK && jobs != null && jobs.Length > 0)
             {
                 var orderedJobs = jobs.OrderByDescending(j => j.identifier).ToArray();
 
@@ -175,7 +174,7 @@ namespace bradelio.Utils
 
             var answer = Device.GetJobResult(jobName, leagcyIndex, ref jobOutput, ref pTimestampOut, ref sample, ref samples, ref profiles);
             this.handleAnswer("GetJobResult",answer);
-            if (answer == 13057)
+            if (answer == (uint)Answer.OK)
             {
                 // Status is treated as a bit set; only jobs with bit 2 present produce results.
                 if((jobOutput.status & 2) != 2)
@@ -188,14 +187,14 @@ namespace bradelio.Utils
                     // Device time is taken as local time and converted to Unix seconds. For
                     // example, 62135596800 seconds is the span from 0001-01-01 to the 1970 epoch,
                     // and 10,000,000 ticks make one second.
-                    DateTime dtVendor1 = new DateTime((int)sample.timeStamp.year, (int)sample.timeStamp.month, (int)sample.timeStamp.day, (int)sample.timeStamp.hour, (int)sample.timeStamp.minute, (int)sample.timeStamp.second);
-                    var vendor1 = new MeasurementItem
+                    DateTime sampleTime = new DateTime((int)sample.timeStamp.year, (int)sample.timeStamp.month, (int)sample.timeStamp.day, (int)sample.timeStamp.hour, (int)sample.timeStamp.minute, (int)sample.timeStamp.second);
+                    var sampleItem = new MeasurementItem
                     {
                         Id = "data 0",
                         Temperature = sample.temperature.ToString(),
-                        Timestamp = (dtVendor1.ToUniversalTime().Ticks / 10000000) - 62135596800,
+                        Timestamp = (sampleTime.ToUniversalTime().Ticks / TimeSpan.TicksPerSecond) - 62135596800,
                     };
-                    var geometryResults1 = new List<GeometryResult>();
+                    var sampleGeometryResults = new List<GeometryResult>();
                     for (int angleIndex = 0; angleIndex < (Info?.Angles?.Count() ?? sample.LabCh.Length); angleIndex++)
                     {
                         // An L value below -0.5 marks the first unused angle slot; it and every
@@ -207,7 +206,7 @@ namespace bradelio.Utils
                         {
                             angle = Info.Angles[angleIndex];
                         }
-                        geometryResults1.Add(new GeometryResult
+                        sampleGeometryResults.Add(new GeometryResult
                         {
                             Geometry = angle,
                             Lab = new Lab
@@ -219,8 +218,8 @@ namespace bradelio.Utils
                             SpectralValues = sample.spectralValues[angleIndex]
                         });
                     }
-                    vendor1.Ma9x = geometryResults1;
-                    list.Add(vendor1);
+                    sampleItem.Ma9x = sampleGeometryResults;
+                    list.Add(sampleItem);
                 }
                 if (samples!= null && samples.Length > 0)
                 {
@@ -230,11 +229,11 @@ namespace bradelio.Utils
                         // Same conversion as the single sample: device local time becomes UTC Unix
                         // seconds.
                         DateTime dt = new DateTime((int)data.timeStamp.year, (int)data.timeStamp.month, (int)data.timeStamp.day, (int)data.timeStamp.hour, (int)data.timeStamp.minute, (int)data.timeStamp.second);
-                        var result1 = new MeasurementItem
+                        var item = new MeasurementItem
                         {
                             Id = "data " + (dataIndex + 1).ToString(),
                             Temperature = data.temperature.ToString(),
-                            Timestamp = (dt.ToUniversalTime().Ticks / 10000000) - 62135596800,
+                            Timestamp = (dt.ToUniversalTime().Ticks / TimeSpan.TicksPerSecond) - 62135596800,
                         };
                         var geometryResults = new List<GeometryResult>();
                         for (int angleIndex = 0; angleIndex < (Info?.Angles?.Count() ?? data.LabCh.Length); angleIndex++)
@@ -258,8 +257,8 @@ namespace bradelio.Utils
                                 SpectralValues = data.spectralValues[angleIndex]
                             });
                         }
-                        result1.Ma9x = geometryResults;
-                        list.Add(result1);
+                        item.Ma9x = geometryResults;
+                        list.Add(item);
                     }           
                 }
             }
