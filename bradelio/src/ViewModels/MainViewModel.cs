@@ -543,10 +543,10 @@ namespace bradelio.ViewModels
             // The dongle port reported by UsbUtils goes first. Other system ports follow without
             // duplicates, so the dongle is scanned before the rest.
             List<string> ports = new List<string>();
-            string poDongle = UsbUtils.GetCOMPort();
-            if (!string.IsNullOrEmpty(poDongle))
+            string donglePort = UsbUtils.GetCOMPort();
+            if (!string.IsNullOrEmpty(donglePort))
             {
-                ports.Add(poDongle);
+                ports.Add(donglePort);
             }
             foreach (string name in SerialPort.GetPortNames())
             {
@@ -1235,13 +1235,13 @@ namespace bradelio.ViewModels
                     var sce = Spectrophotometer.CalculateCIELab(result.sce, ThreeNH.StandardIlluminant.D65, ThreeNH.StandardObserver.Degree2);
                     List<double> sciRef = new List<double>();
                     List<double> sceRef = new List<double>();
-                    ImTools.ArrayTools.ForEach(result.sci.reflectances, (lab) =>
+                    ImTools.ArrayTools.ForEach(result.sci.reflectances, (reflectance) =>
                     {
-                        sciRef.Add(lab);
+                        sciRef.Add(reflectance);
                     });
-                    ArrayTools.ForEach(result.sce.reflectances, (lab) =>
+                    ArrayTools.ForEach(result.sce.reflectances, (reflectance) =>
                     {
-                        sceRef.Add(lab);
+                        sceRef.Add(reflectance);
                     });
 
                     var sciData_struct = new
@@ -1370,7 +1370,7 @@ namespace bradelio.ViewModels
             // CloseAllInstrumentsLocked.
             this.topazer = new Topazer();
             uint ret = this.topazer.Connect();
-            if (0x0003301 != ret)
+            if ((uint)Answer.OK != ret)
             {
                 addLog("设备未连接", "#F00");
                 UploadErrorInfo(token, "设备未连接");
@@ -1399,7 +1399,7 @@ namespace bradelio.ViewModels
             addLog("请在色差仪上测色","#E6A23C");
             // The wait allows two minutes. Polling every 3 seconds gives about 40 checks before
             // the job is deleted and the device disconnected.
-            DateTime fiveMinutesLater = DateTime.Now.AddMinutes(2);
+            DateTime twoMinutesLater = DateTime.Now.AddMinutes(2);
             do
             {
                 System.Threading.Thread.Sleep(3000);
@@ -1407,7 +1407,7 @@ namespace bradelio.ViewModels
                 // the user measured on the device.
                 topazer.Device.isInMeasureMode(ref isInMeasureMode);
                 // 时间已经大于两分钟 结束进程
-                if (DateTime.Now > fiveMinutesLater)
+                if (DateTime.Now > twoMinutesLater)
                 {
                     addLog("等待测色超时", "#F00");
                     UploadErrorInfo(token, "等待测色超时");
@@ -1509,23 +1509,21 @@ namespace bradelio.ViewModels
                 this.sdk.DisConnect(in_com);
                 return "不支持的设备";
             }
-            MeasCondMode cond_m = MeasCondMode.SCI;
-            ret = this.sdk.SetMeasurementMode(cond_m, in_com);
+            ret = this.sdk.SetMeasurementMode(MeasCondMode.SCI, in_com);
             if (!ret.IsNormalCode())
             {
                 System.Console.WriteLine("Error:{0:d} SetMeasurementMode", ret.errorCode);
                 this.sdk.DisConnect(in_com);
                 return "设置测色模式错误";
             }
-            MeasCondScie cond_s = MeasCondScie.SCI_SCE_Both;
-            ret = this.sdk.SetSpecularComponent(cond_s, in_com);
+            ret = this.sdk.SetSpecularComponent(MeasCondScie.SCI_SCE_Both, in_com);
             if (!ret.IsNormalCode())
             {
                 System.Console.WriteLine("Error:{0:d} SetSpecularComponent", ret.errorCode);
                 this.sdk.DisConnect(in_com);
                 return "设置镜面模式错误";
             }
-            bool wb = false;
+            bool calibrated = false;
             int count = 0;
             CalStatus cal = default(CalStatus);
             do
@@ -1576,10 +1574,10 @@ namespace bradelio.ViewModels
                         }
                         break;
                     default:
-                        wb = true;
+                        calibrated = true;
                         break;
                 }
-            } while (!wb);
+            } while (!calibrated);
             ret = this.sdk.PerformMeasurement(in_com);
             if (!ret.IsNormalCode())
             {
@@ -1621,8 +1619,8 @@ namespace bradelio.ViewModels
                 color = Konicaminolta.ColorSpace.L_a_b
             };
             ret = this.sdk.ReadAllLatestData(data, in_com);
-            (double, double, double) scereg = (0, 0, 0);
-            (double, double, double) scireg = (0, 0, 0);
+            (double, double, double) sceLab = (0, 0, 0);
+            (double, double, double) sciLab = (0, 0, 0);
             if (ret.IsNormalCode())
             {
                 foreach (var item in data.data)
@@ -1632,11 +1630,11 @@ namespace bradelio.ViewModels
                         if (type_map[item.Key] == "SCI")
                         {
                             // Lab stays (0, 0, 0) for any component the instrument did not return.
-                            scireg = (item.Value[0], item.Value[1], item.Value[2]);
+                            sciLab = (item.Value[0], item.Value[1], item.Value[2]);
                         }
                         else if (type_map[item.Key] == "SCE")
                         {
-                            scereg = (item.Value[0], item.Value[1], item.Value[2]);
+                            sceLab = (item.Value[0], item.Value[1], item.Value[2]);
                         }
                         System.Console.WriteLine("{3} L*:{0,6:f2} a*:{1,6:f2} b*:{2,6:f2}", item.Value[0], item.Value[1], item.Value[2], type_map[item.Key]);
                     }
@@ -1688,17 +1686,17 @@ namespace bradelio.ViewModels
 
                     var sciData_struct = new
                     {
-                        LAB = scireg,
+                        LAB = sciLab,
                         spectralData = sci_val
                     };
                     var sceData_struct = new
                     {
-                        LAB = scereg,
+                        LAB = sceLab,
                         spectralData = sce_val
                     };
                     string deviceType = SelectedDeviceType;
                     string jobId = GetJobId();
-                    var tmp = new
+                    var uploadBody = new
                     {
                         deviceType = deviceType,
                         sciData = sciData_struct,
@@ -1708,7 +1706,7 @@ namespace bradelio.ViewModels
                     addLog("等待上传数据", "#E6A23C");
                     this.ErrorCount = 0;
 
-                    var labData = JsonConvert.SerializeObject(tmp, new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() });
+                    var labData = JsonConvert.SerializeObject(uploadBody, new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() });
                     System.Console.WriteLine(labData);
                     uploadDataBySNH(labData, token);
                     this.sdk.DisConnect(in_com);
