@@ -8,7 +8,7 @@ namespace bradelio.Utils
     /// </summary>
     public static class Note
     {
-        private const int WM_COPYDATA = 0x004A;
+        public const int WM_COPYDATA = 0x004A;
 
         /// <summary>
         /// COPYDATASTRUCT，发送方和接收方共用

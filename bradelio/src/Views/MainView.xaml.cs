@@ -24,7 +24,7 @@ namespace bradelio.Views;
 public partial class MainView : Window
 {
     internal string[] args { get; }
-    private MainViewModel view;
+    private MainViewModel viewModel;
     private static NotifyIcon trayIcon;
     private string pendingArg;
 
@@ -106,7 +106,7 @@ public partial class MainView : Window
     protected override void OnContentRendered(EventArgs e)
     {
         base.OnContentRendered(e);
-        view = (MainViewModel)this.DataContext;
+        viewModel = (MainViewModel)this.DataContext;
         if (args is { Length: > 0 }) { DealDevice(args[0]); }
         // This runs after args[0], so a command-line token is handled before one that arrived by
         // message during startup.
@@ -116,12 +116,12 @@ public partial class MainView : Window
             DealDevice(p);
         }
         // 首启自动连接设备
-        System.Threading.Tasks.Task.Run(() => { try { view.RefreshConnection(); } catch { } });
+        System.Threading.Tasks.Task.Run(() => { try { viewModel.RefreshConnection(); } catch { } });
     }
 
     protected override void OnClosed(EventArgs e)
     {
-        view?.disconnect();
+        viewModel?.disconnect();
         trayIcon?.Dispose();
         base.OnClosed(e);
     }
@@ -142,7 +142,7 @@ public partial class MainView : Window
         {
             // The CopyData structure is marshalled from lParam, and its lpData is treated as the
             // job token.
-            case 0x004A: // WM_COPYDATA
+            case Note.WM_COPYDATA:
                 var st = (Note.CopyData)Marshal.PtrToStructure(lParam, typeof(Note.CopyData));
                 DealDevice(st.lpData);
                 break;
@@ -164,7 +164,7 @@ public partial class MainView : Window
     /// </summary>
     private void ScheduleConnectionRefresh()
     {
-        if (view == null) return;
+        if (viewModel == null) return;
         if (deviceChangeTimer == null)
         {
             deviceChangeTimer = new System.Windows.Threading.DispatcherTimer
@@ -174,7 +174,7 @@ public partial class MainView : Window
             deviceChangeTimer.Tick += (s, e) =>
             {
                 deviceChangeTimer.Stop();
-                System.Threading.Tasks.Task.Run(() => { try { view.RefreshConnection(); } catch { } });
+                System.Threading.Tasks.Task.Run(() => { try { viewModel.RefreshConnection(); } catch { } });
             };
         }
         // Stopping and then starting again restarts the 2-second wait, so a burst of plug events
@@ -193,7 +193,7 @@ public partial class MainView : Window
         // measuring flow.
         if (arg == null || !arg.ToLower().StartsWith(BindPrefix)) return false;
         if (!int.TryParse(arg.Substring(BindPrefix.Length).Replace("/", "").Trim(), out int port)) return true;
-        System.Threading.Tasks.Task.Run(() => { try { view.BindLocalBridge(port); } catch { } });
+        System.Threading.Tasks.Task.Run(() => { try { viewModel.BindLocalBridge(port); } catch { } });
         return true;
     }
 
@@ -205,15 +205,15 @@ public partial class MainView : Window
     {
         // Until OnContentRendered sets the view model, a token that arrives early over WM_COPYDATA
         // is parked here. Only one is kept, so a second early token overwrites the first.
-        if (view == null) { pendingArg = token; return; }   // 冷启动:等 view 建好再处理
+        if (viewModel == null) { pendingArg = token; return; }   // 冷启动:等 viewModel 建好再处理
         if (TryHandleBind(token)) return;                   // 本地桥接:不走测色流程
         // 非 UI 线程执行,避免阻塞窗口
         System.Threading.Tasks.Task.Run(() => {
             try {
-                view.ClearLog();
+                viewModel.ClearLog();
                 // The window is minimized only when StartJob reports true. Dispatcher.Invoke is
                 // needed because this runs on a pool thread.
-                if (view.StartJob(token))
+                if (viewModel.StartJob(token))
                     Dispatcher.Invoke(() => { WindowState = WindowState.Minimized; });
             } catch { }
         });
